@@ -597,11 +597,11 @@ namespace syntax.DbFx
         /// <summary>
         /// Only the connection string is passed on. A null connection gives a null string.
         /// </summary>
-        public static T HandleException<T>(this Exception e, IDbConnection conn, string sqlString, object param, bool returnNullOnEmpty, bool rethrowException, string reason)
+        public static T HandleException<T>(this Exception e, IDbConnection conn, string sqlString, object param, bool returnNullOnEmpty = false, bool rethrowException = false, string reason = null)
                     => HandleException<T>(e, conn?.ConnectionString, sqlString, param, returnNullOnEmpty, rethrowException, reason);
 
 
-        public static T HandleException<T>(this Exception e, string sqlConnectionString, string sqlString, object param, bool returnNullOnEmpty, bool rethrowException, string reason)
+        public static T HandleException<T>(this Exception e, string sqlConnectionString, string sqlString, object param, bool returnNullOnEmpty = false, bool rethrowException = false, string reason = null)
         {
             // When rethrowing, nothing is logged first. "throw e" resets the stack trace to this
             // method.

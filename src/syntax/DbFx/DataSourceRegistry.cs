@@ -275,3 +275,15 @@ public sealed class DataSourceRegistryItem<T> where T : DbDataSource
 		Schema = string.IsNullOrEmpty(schema) ? "public" : schema;
 	}
 }
+
+/// <summary>
+/// The registry as the DI extensions register it and SqlCmd's registry overloads use it.
+/// </summary>
+public interface IDataSourceRegistry<T> where T : DbDataSource
+{
+	bool TryAdd(string key, DataSourceRegistryItem<T> registryItem);
+
+	bool TryGet(string key, out DataSourceRegistryItem<T> registryItem);
+
+	Task<DbConnection> OpenConnectionAsync(string key = null);
+}

@@ -11,7 +11,6 @@
 using System.Data;
 using System.Data.Common;
 using Dapper;
-using syntax.DbFx.Core.Dapper;
 
 namespace syntax.DbFx.Dapper;
 public static class SqlCmd

@@ -1,0 +1,9 @@
+namespace syntax.DbFx;
+
+public enum DatabaseProvider
+{
+	MSSQL,
+	DB2,
+	MySql,
+	PostgreSql,
+}
