@@ -1,3 +1,9 @@
+using syntax.DbFx.Dapper;
+using Xunit;
+
+// Serilog's static logger and the Dapper type handlers are shared by the whole process.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace syntax.DbFx.Tests;
 
 /// <summary>
@@ -12,6 +18,14 @@ public static class Db
 	public static readonly string MySql = Environment.GetEnvironmentVariable("DBFX_MYSQL")
 		?? "Server=localhost;Port=3306;User=dbfx;Password=dbfx;Database=dbfx";
 
-	/// <summary>A table name of its own for each test, so tests never see each other's rows.</summary>
-	public static string NewTable() => "t_" + Guid.NewGuid().ToString("N")[..12];
+	public static string For(string provider) => provider == "mysql" ? MySql : Postgres;
+
+	/// <summary>A table of the test's own, holding the rows (1, 'one') and (2, 'two').</summary>
+	public static string NewTable(string provider = "postgresql")
+	{
+		var table = "t_" + Guid.NewGuid().ToString("N")[..12];
+		Cmd.Execute(For(provider), $"CREATE TABLE {table} (id int, name varchar(20)); INSERT INTO {table} VALUES (1, 'one'), (2, 'two')",
+			null, provider, rethrowException: true);
+		return table;
+	}
 }
