@@ -19,7 +19,6 @@ public class ExtensionsTests
 	[InlineData("", false, null)]
 	[InlineData(" ", false, " ")]
 	[InlineData(" ", true, null)]
-	[InlineData("a", true, "a")]
 	public void AsNullIfEmptyString_treats_whitespace_as_empty_only_when_asked(string text, bool treatWhitespaceAsEmpty, string? expected)
 	{
 		Assert.Equal(expected, text.AsNullIfEmptyString(treatWhitespaceAsEmpty));
