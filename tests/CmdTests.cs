@@ -89,22 +89,23 @@ public class CmdTests
 	[Theory]
 	[InlineData(true)]
 	[InlineData(false)]
-	public async Task QueryFirstOrDefaultAsDictionary_gives_the_first_row_and_null_for_no_rows(bool returnNullOnEmpty)
+	public async Task QueryFirstOrDefaultAsDictionary_gives_the_first_row_and_for_no_rows_null_or_empty(bool returnNullOnEmpty)
 	{
 		var pg = Db.NewTable();
 		var my = Db.NewTable(My);
 		var first = new Dictionary<string, string> { ["id"] = "1", ["name"] = "one" };
+		var none = returnNullOnEmpty ? null : new Dictionary<string, string>();
 
 		Assert.Equal(first, await Cmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(Db.Postgres, $"SELECT id, name FROM {pg} ORDER BY id", null, returnNullOnEmpty, "postgresql"));
 		Assert.Equal(first, Cmd.QueryFirstOrDefaultAsDictionary<string, string>(Db.MySql, $"SELECT id, name FROM {my} ORDER BY id", null, returnNullOnEmpty, My));
-		Assert.Null(await Cmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(Db.Postgres, $"SELECT id FROM {pg} WHERE id = 0", null, returnNullOnEmpty, "postgresql"));
-		Assert.Null(Cmd.QueryFirstOrDefaultAsDictionary<string, string>(Db.MySql, $"SELECT id FROM {my} WHERE id = 0", null, returnNullOnEmpty, My));
+		Assert.Equal(none, await Cmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(Db.Postgres, $"SELECT id FROM {pg} WHERE id = 0", null, returnNullOnEmpty, "postgresql"));
+		Assert.Equal(none, Cmd.QueryFirstOrDefaultAsDictionary<string, string>(Db.MySql, $"SELECT id FROM {my} WHERE id = 0", null, returnNullOnEmpty, My));
 	}
 
 	[Theory]
 	[InlineData(true)]
 	[InlineData(false)]
-	public async Task QueryKeyValueAsDictionary_reads_key_and_val_columns_or_gives_the_fallback(bool returnNullOnEmpty)
+	public async Task QueryKeyValueAsDictionary_reads_key_and_val_columns_or_gives_the_fallback_for_no_rows_or_a_failure(bool returnNullOnEmpty)
 	{
 		var pg = Db.NewTable();
 		var my = Db.NewTable(My);
@@ -115,13 +116,19 @@ public class CmdTests
 		Assert.Equal(expected, Cmd.QueryKeyValueAsDictionary<string, int>(Db.MySql, $"SELECT name AS `key`, id AS val FROM {my}", null, returnNullOnEmpty, My));
 		Assert.Equal(fallback, await Cmd.QueryKeyValueAsDictionaryAsync<string, int>(Db.Postgres, $"SELECT name, id FROM {pg}", null, returnNullOnEmpty, "postgresql"));
 		Assert.Equal(fallback, Cmd.QueryKeyValueAsDictionary<string, int>(Db.MySql, $"SELECT name, id FROM {my}", null, returnNullOnEmpty, My));
+		Assert.Equal(fallback, await Cmd.QueryKeyValueAsDictionaryAsync<string, int>(Db.Postgres, $"SELECT name AS key, id AS val FROM {pg} WHERE id = 0", null, returnNullOnEmpty, "postgresql"));
+		Assert.Equal(fallback, Cmd.QueryKeyValueAsDictionary<string, int>(Db.MySql, $"SELECT name AS `key`, id AS val FROM {my} WHERE id = 0", null, returnNullOnEmpty, My));
 	}
 
 	[Fact]
-	public void QueryAsList_maps_rows()
+	public async Task QueryAsList_maps_rows_and_gives_null_for_no_rows_when_asked()
 	{
+		var pg = Db.NewTable();
 		var my = Db.NewTable(My);
 
 		Assert.Equal(new[] { new Row(1, "one"), new Row(2, "two") }, Cmd.QueryAsList<Row>(Db.MySql, $"SELECT id, name FROM {my} ORDER BY id", null, false, My));
+		Assert.Null(Cmd.QueryAsList<Row>(Db.MySql, $"SELECT id, name FROM {my} WHERE id = 0", null, true, My));
+		Assert.Null(await Cmd.QueryAsListAsync<Row>(Db.Postgres, $"SELECT id, name FROM {pg} WHERE id = 0", null, true, "postgresql"));
+		Assert.Empty(Cmd.QueryAsList<Row>(Db.MySql, $"SELECT id, name FROM {my} WHERE id = 0", null, false, My)!);
 	}
 }

@@ -58,36 +58,41 @@ public class SqlCmdTests
 	}
 
 	[Fact]
-	public async Task QueryFirstOrDefaultAsDictionaryAsync_gives_the_first_row_or_null()
+	public async Task QueryFirstOrDefaultAsDictionaryAsync_gives_the_first_row_or_for_no_rows_empty_or_null()
 	{
 		Assert.Equal(new Dictionary<string, string> { ["id"] = "1", ["name"] = "one" },
 			await SqlCmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT id, name FROM {_table} ORDER BY id", null, false));
-		Assert.Null(await SqlCmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT id FROM {_table} WHERE id = 0", null, false));
+		Assert.Empty(await SqlCmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT id FROM {_table} WHERE id = 0", null, false));
+		Assert.Null(await SqlCmd.QueryFirstOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT id FROM {_table} WHERE id = 0", null, true));
 	}
 
 	[Fact]
-	public async Task QuerySingleOrDefaultAsDictionaryAsync_throws_for_more_than_one_row_or_gives_null()
+	public async Task QuerySingleOrDefaultAsDictionaryAsync_throws_for_more_than_one_row_or_gives_null_or_empty()
 	{
 		Assert.Equal(new Dictionary<string, string> { ["name"] = "two" },
 			await SqlCmd.QuerySingleOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT name FROM {_table} WHERE id = 2", null, false));
 		await Assert.ThrowsAsync<InvalidOperationException>(() =>
 			SqlCmd.QuerySingleOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT name FROM {_table}", null, false));
 		Assert.Null(await SqlCmd.QuerySingleOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT name FROM {_table}", null, false, rethrowException: false));
+		Assert.Empty(await SqlCmd.QuerySingleOrDefaultAsDictionaryAsync<string, string>(_registry, "main", $"SELECT name FROM {_table} WHERE id = 0", null, false));
 	}
 
 	[Fact]
-	public async Task QueryKeyValueAsDictionaryAsync_reads_key_and_val_columns()
+	public async Task QueryKeyValueAsDictionaryAsync_reads_key_and_val_columns_and_gives_null_for_no_rows_when_asked()
 	{
 		Assert.Equal(new Dictionary<int, string> { [1] = "one", [2] = "two" },
 			await SqlCmd.QueryKeyValueAsDictionaryAsync<int, string>(_registry, "main", $"SELECT id AS key, name AS val FROM {_table}", null, false));
+		Assert.Null(await SqlCmd.QueryKeyValueAsDictionaryAsync<int, string>(_registry, "main", $"SELECT id AS key, name AS val FROM {_table} WHERE id = 0", null, true));
 	}
 
 	[Fact]
-	public async Task QueryAsListAsync_and_QueryAsIEnumerableAsync_map_rows()
+	public async Task QueryAsListAsync_and_QueryAsIEnumerableAsync_map_rows_and_give_null_for_no_rows_when_asked()
 	{
 		var expected = new[] { new Row(1, "one"), new Row(2, "two") };
 
 		Assert.Equal(expected, await SqlCmd.QueryAsListAsync<Row>(_registry, "main", $"SELECT id, name FROM {_table} ORDER BY id", null, false));
 		Assert.Equal(expected, await SqlCmd.QueryAsIEnumerableAsync<Row>(_registry, "main", $"SELECT id, name FROM {_table} ORDER BY id", null, false));
+		Assert.Null(await SqlCmd.QueryAsListAsync<Row>(_registry, "main", $"SELECT id, name FROM {_table} WHERE id = 0", null, true));
+		Assert.Null(await SqlCmd.QueryAsIEnumerableAsync<Row>(_registry, "main", $"SELECT id, name FROM {_table} WHERE id = 0", null, true));
 	}
 }

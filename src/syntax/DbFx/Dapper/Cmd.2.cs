@@ -194,9 +194,9 @@ namespace syntax.DbFx.Dapper
                 // This is null when there were no rows or when the inner handler returned null as
                 // its fallback.
                 var singleDictionary = dictCollection?.FirstOrDefault();
-                // A null result is passed through unchanged. An existing but column-less first row
-                // becomes null or an empty dictionary, depending on returnNullOnEmpty.
-                return singleDictionary == null || singleDictionary.Any() ? singleDictionary : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
+                // No row, or a column-less first row, becomes null or an empty dictionary,
+                // depending on returnNullOnEmpty.
+                return singleDictionary != null && singleDictionary.Any() ? singleDictionary : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
             }
             catch (Exception ex)
             {
@@ -235,7 +235,7 @@ namespace syntax.DbFx.Dapper
                     );
                     transaction?.Commit();
 
-                    return converted ?? 
+                    return converted != null && converted.Any() ? converted :
                            (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
                 }
             }
@@ -272,7 +272,7 @@ namespace syntax.DbFx.Dapper
                     var r = items?.ToList();
                     transaction?.Commit();
 
-                    return r ??
+                    return r != null && r.Any() ? r :
                            (returnNullOnEmpty ? null : new List<T>());
                 }
             }
@@ -455,7 +455,7 @@ namespace syntax.DbFx.Dapper
                 // inside it according to rethrowException.
                 var singleDictionary = QueryAsDictionaryCollection<TKey, TValue>(sqlConnectionString, sqlString, param, false, connectionProviderName,
                     useTransaction, rethrowException, commandTimeout, commandType)?.FirstOrDefault();
-                return singleDictionary == null || singleDictionary.Any() ? singleDictionary : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
+                return singleDictionary != null && singleDictionary.Any() ? singleDictionary : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
             }
             catch (Exception ex)
             {
@@ -496,7 +496,7 @@ namespace syntax.DbFx.Dapper
                             elementSelector: d => (TValue)Convert.ChangeType(d.val, typeof(TValue))
                         );
                         transaction?.Commit();
-                        return converted ??
+                        return converted != null && converted.Any() ? converted :
                                (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
                     }
                 }
@@ -533,7 +533,7 @@ namespace syntax.DbFx.Dapper
                     {
                         var collection = SqlMapper.Query<T>(conn, sqlString, param, transaction, true, commandTimeout, commandType).ToList();
                         transaction?.Commit();
-                        return collection == null ? (returnNullOnEmpty ? null : new List<T>()) : collection;
+                        return collection == null || !collection.Any() ? (returnNullOnEmpty ? null : new List<T>()) : collection;
                     }
                 }
             }

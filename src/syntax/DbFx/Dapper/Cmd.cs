@@ -153,9 +153,9 @@ public static class Cmd
     }
 
     /// <summary>
-    /// Reuses the collection method with returnNullOnEmpty forced to false, so zero rows come back
-    /// as an empty list and then null from FirstOrDefault. The inner call gets the same
-    /// rethrowException, so with it set an inner failure surfaces in this catch.
+    /// Reuses the collection method with returnNullOnEmpty forced to false and takes its first
+    /// row. Zero rows give null or an empty dictionary, as returnNullOnEmpty says. The inner call
+    /// gets the same rethrowException, so with it set an inner failure surfaces in this catch.
     /// </summary>
     public static async Task<Dictionary<TKey, TValue>?> QueryFirstOrDefaultAsDictionaryAsync<TKey, TValue>(
         string sqlConnectionString, string sqlString, object param, bool returnNullOnEmpty,
@@ -170,8 +170,8 @@ public static class Cmd
                 sqlString, param,
                 false, connectionProviderName, useTransaction, rethrowException, commandTimeout, commandType))?.FirstOrDefault();
 
-            //If an empty dictionary returns and returnNullOnEmpty = true, then modify the dictionary to equal null for this method's membership
-            return dictCollectionResults == null || dictCollectionResults.Any()
+            //If no row (or an empty dictionary) returns and returnNullOnEmpty = true, then modify the dictionary to equal null for this method's membership
+            return dictCollectionResults != null && dictCollectionResults.Any()
                 ? dictCollectionResults
                 : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
         }
@@ -211,9 +211,9 @@ public static class Cmd
             //Commit changes done by SQL
             transaction?.Commit();
 
-            // Zero rows yield an empty dictionary from ToDictionary, which is returned as is. The
-            // returnNullOnEmpty branch is taken only when results is null.
-            return returnDictionary == null
+            // Zero rows yield an empty dictionary from ToDictionary, which becomes null when
+            // returnNullOnEmpty is true.
+            return returnDictionary == null || !returnDictionary.Any()
                 ? (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>())
                 : returnDictionary;
         }
@@ -241,9 +241,9 @@ public static class Cmd
             using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
             var recData = (await conn.QueryAsync<T>(sqlString, param, transaction, commandTimeout, commandType))?.ToList();
             transaction?.Commit();
-            // Chosen only when the list itself is null; a query with zero rows yields an empty
-            // list from ToList, which is returned as is.
-            return recData == null ? returnNullOnEmpty ? null : new List<T>() : recData;
+            // A query with zero rows yields an empty list from ToList, which becomes null when
+            // returnNullOnEmpty is true.
+            return recData == null || !recData.Any() ? returnNullOnEmpty ? null : new List<T>() : recData;
         }
         catch (Exception ex)
         {
@@ -388,9 +388,9 @@ public static class Cmd
                     false, connectionProviderName, useTransaction, rethrowException, commandTimeout, commandType)!
                 .FirstOrDefault();
 
-            // As in the async version, zero rows give null, and an empty dictionary or null by
-            // returnNullOnEmpty only arises when the first row has no columns.
-            return dictCollectionResults == null || dictCollectionResults.Any()
+            // As in the async version, zero rows give null or an empty dictionary, as
+            // returnNullOnEmpty says.
+            return dictCollectionResults != null && dictCollectionResults.Any()
                 ? dictCollectionResults
                 : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
         }
@@ -426,7 +426,7 @@ public static class Cmd
             //Commit Changes (done by SQL)
             transaction?.Commit();
 
-            return returnDictionary == null
+            return returnDictionary == null || !returnDictionary.Any()
                 ? (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>())
                 : returnDictionary;
         }
@@ -456,7 +456,7 @@ public static class Cmd
             // is taken straight from Query.
             var recData = conn.Query<T>(sqlString, param, transaction, true, commandTimeout, commandType).ToList();
             transaction?.Commit();
-            return recData == null ? returnNullOnEmpty ? null : new List<T>() : recData;
+            return recData == null || !recData.Any() ? returnNullOnEmpty ? null : new List<T>() : recData;
         }
         catch (Exception ex)
         {

@@ -198,9 +198,9 @@ namespace syntax.DbFx.Dapper
                 var resultList = await conn.QueryAsDictionaryListAsync<TKey, TValue>(sqlString, param, false, transaction, rethrowException, commandTimeout, commandType);
 
                 var result = resultList?.FirstOrDefault();
-                // No rows: null, whatever returnNullOnEmpty says. A row with no columns: null or
-                // an empty dictionary, depending on returnNullOnEmpty. Otherwise: the first row.
-                return (result == null || result.Any()) ? result : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
+                // No rows, or a row with no columns: null or an empty dictionary, depending on
+                // returnNullOnEmpty. Otherwise: the first row.
+                return (result != null && result.Any()) ? result : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
             }
             catch (Exception e)
             {
@@ -240,9 +240,10 @@ namespace syntax.DbFx.Dapper
                     throw new InvalidOperationException($"SingleOrDefault SQL query returned more than one row (rows returned: {resultList.Count}). Use FirstOrDefault query if more than one row expected.");
 
 
-                // A null or empty list means no row matched, and that gives null.
+                // A null or empty list means no row matched, and that gives null or an empty
+                // dictionary, depending on returnNullOnEmpty.
                 var singleResult = (resultList != null && resultList.Any()) ? resultList.FirstOrDefault() : null;
-                result = (singleResult == null || singleResult.Any()) ? singleResult : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
+                result = (singleResult != null && singleResult.Any()) ? singleResult : returnNullOnEmpty ? null : new Dictionary<TKey, TValue>();
             }
             catch (InvalidOperationException)
             { 
@@ -290,7 +291,7 @@ namespace syntax.DbFx.Dapper
                     // one of the rows.
                     resultDict.Add(key: (TKey)Convert.ChangeType(row.key, typeof(TKey)), value: (TValue)Convert.ChangeType(row.val, typeof(TValue)));  // row must have 'key' and 'val' fields
                 });
-                return resultDict ?? (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
+                return resultDict.Any() ? resultDict : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
             }
             catch (Exception e)
             {
@@ -313,7 +314,7 @@ namespace syntax.DbFx.Dapper
         #region QueryAsListAsync
 
         /// <summary>
-        /// Maps each row to T with Dapper. No rows gives an empty list.
+        /// Maps each row to T with Dapper. No rows gives an empty list, or null with returnNullOnEmpty.
         /// </summary>
         public static async Task<List<T>> QueryAsListAsync<T>(this IDbConnection conn, string sqlString, object param, bool returnNullOnEmpty, IDbTransaction transaction = null, bool rethrowException = true, int? commandTimeout = null, CommandType? commandType = null)
         {
@@ -324,7 +325,7 @@ namespace syntax.DbFx.Dapper
                 // ToList copies the rows into a list, so the result no longer depends on the
                 // reader or the connection.
                 var resultList = ( await conn.QueryAsync<T>(sqlString, param, transaction, commandTimeout, commandType) ).ToList();
-                return resultList ?? (returnNullOnEmpty ? null : new List<T>()); 
+                return resultList.Any() ? resultList : (returnNullOnEmpty ? null : new List<T>()); 
             }
             catch (Exception e)
             {

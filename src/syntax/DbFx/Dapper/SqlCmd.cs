@@ -141,7 +141,7 @@ public static class SqlCmd
 
 	/// <summary>
 	/// Passes false for returnNullOnEmpty, so the list call yields an empty list rather than null
-	/// when there are no rows.
+	/// when there are no rows; returnNullOnEmpty then picks null or an empty dictionary.
 	/// </summary>
 	public static async Task<Dictionary<TKey, TValue>> QueryFirstOrDefaultAsDictionaryAsync<TKey, TValue>(IDbConnection conn, string sqlString, object param, bool returnNullOnEmpty, IDbTransaction transaction = null, bool rethrowException = true, int? commandTimeout = null, CommandType? commandType = null)
 	{
@@ -150,11 +150,11 @@ public static class SqlCmd
 			// Dapper: query to List<dynamic>. Dapper dynamic is a map/dictionary. Force it to Dictionary<TKey, TValue>
 			conn?.TryOpenConnection();
 			List<Dictionary<TKey, TValue>> resultList = await SqlCmd.QueryAsDictionaryListAsync<TKey, TValue>(conn, sqlString, param, false, transaction, rethrowException, commandTimeout, commandType);
-			// No rows gives a null first element, so the result is null whatever returnNullOnEmpty
-			// says. A three-row result yields only the first row's dictionary.
+			// No rows gives a null first element. A three-row result yields only the first row's
+			// dictionary.
 			var firstOrDefault = resultList?.FirstOrDefault();
-			// returnNullOnEmpty only matters when the first row exists but has no columns.
-			var result = firstOrDefault is null || firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
+			// With no row, or a first row without columns, returnNullOnEmpty picks null or empty.
+			var result = firstOrDefault is not null && firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
 			return result;
 		}
 		catch (Exception ex)
@@ -176,7 +176,7 @@ public static class SqlCmd
 
 	/// <summary>
 	/// result starts as null, and that null is what comes back when the more-than-one-row error is
-	/// swallowed.
+	/// swallowed. No row gives null or an empty dictionary, as returnNullOnEmpty says.
 	/// </summary>
 	public static async Task<Dictionary<TKey, TValue>> QuerySingleOrDefaultAsDictionaryAsync<TKey, TValue>(IDbConnection conn, string sqlString, object param, bool returnNullOnEmpty, IDbTransaction transaction = null, bool rethrowException = true, int? commandTimeout = null, CommandType? commandType = null)
 	{
@@ -193,7 +193,7 @@ public static class SqlCmd
 				throw new InvalidOperationException($"SingleOrDefault SQL query returned more than one row (rows returned: {resultList.Count}). Use FirstOrDefault query if more than one row expected.");
 			
 			var firstOrDefault = resultList?.FirstOrDefault();
-			result = firstOrDefault is null || firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
+			result = firstOrDefault is not null && firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
 		}
 		catch (InvalidOperationException)
 		{
@@ -230,7 +230,7 @@ public static class SqlCmd
 			conn?.TryOpenConnection();
 			Dictionary<TKey, TValue> resultDict = new();
 			(await conn.QueryAsync(sqlString, param, transaction, commandTimeout, commandType)).ToList().ForEach(row => resultDict.Add((TKey)Convert.ChangeType((row as IDictionary<string, object>)["key"], typeof(TKey)), (TValue)Convert.ChangeType((row as IDictionary<string, object>)["val"], typeof(TValue))));
-			return resultDict ?? (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
+			return resultDict.Any() ? resultDict : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
 		}
 		catch (Exception ex)
 		{
@@ -260,7 +260,7 @@ public static class SqlCmd
 		{
 			conn?.TryOpenConnection();
 			var resultList = (await conn.QueryAsync<T>(sqlString, param, transaction, commandTimeout, commandType)).ToList();
-			return resultList ?? (returnNullOnEmpty ? null : new List<T>());
+			return resultList.Any() ? resultList : (returnNullOnEmpty ? null : new List<T>());
 		}
 		catch (Exception ex)
 		{
@@ -289,7 +289,7 @@ public static class SqlCmd
 		{
 			conn?.TryOpenConnection();
 			var resultList = await conn.QueryAsync<T>(sqlString, param, transaction, commandTimeout, commandType);
-			return resultList ?? (returnNullOnEmpty ? null : Enumerable.Empty<T>());
+			return resultList.Any() ? resultList : (returnNullOnEmpty ? null : Enumerable.Empty<T>());
 		}
 		catch (Exception ex)
 		{
