@@ -27,10 +27,10 @@ namespace syntax.DbFx
 
         public static string GenerateDbDate(DateTime d, DatabaseProvider dbProvider, CultureInfo ci)
         {
-            // The provider and culture arguments are not used. The fixed format uses the current
-            // culture's calendar and separators, so 2024-03-05 14:07:09 gives 20240305 14:07:09
-            // under a Gregorian culture.
-            return d.ToString("yyyyMMdd HH:mm:ss");
+            // The provider argument is not used. The fixed format uses the calendar and separators
+            // of ci, so 2024-03-05 14:07:09.250 gives 20240305 14:07:09.250 under a Gregorian
+            // culture.
+            return d.ToString("yyyyMMdd HH:mm:ss.fff", ci);
         }
 
         /// <summary>
@@ -50,9 +50,9 @@ namespace syntax.DbFx
 
         private static string ToInlineValue(object value)
         {
-            // Numbers are written bare, and every other value becomes a quoted N'...' literal. The
-            // number text follows the current culture, so 1.5 can come out as 1,5.
-            return IsNumericValue(value) ? value.ToString() : "N'" + EscapeForSql(value.ToString()) + "'";
+            // Numbers are written bare in the invariant culture, so 1.5 stays 1.5, and every other
+            // value becomes a quoted N'...' literal.
+            return IsNumericValue(value) ? Convert.ToString(value, CultureInfo.InvariantCulture) : "N'" + EscapeForSql(value.ToString()) + "'";
         }
 
         /// <summary>
@@ -84,17 +84,15 @@ namespace syntax.DbFx
             switch (dbProvider)
             {
                 case DatabaseProvider.MSSQL:
-                    // The empty-string rules apply only to strings. Every other value falls
-                    // through to a plain parameter with no explicit size.
-                    if (value is string)
+                    // The empty-string rules apply only to strings, null ones included. Every
+                    // other value falls through to a plain parameter with no explicit size.
+                    if (value is string || typeof(T) == typeof(string))
                     {
                         switch (emptyValueHandling)
                         {
                             case EmptyValueHandling.NullOnNull:
-                                // A null string is not 'is string', so it never reaches this
-                                // branch and becomes a plain parameter instead. Only "" is turned
-                                // into DBNull here.
-                                if (value is string && string.IsNullOrEmpty(value.ToString()))
+                                // A null or "" string is turned into DBNull here.
+                                if (string.IsNullOrEmpty(value as string))
                                 {
                                     return new SqlParameter(name, DBNull.Value);
                                 }
@@ -102,7 +100,7 @@ namespace syntax.DbFx
                                 // with no explicit size, unlike the default branch.
                                 break;
                             case EmptyValueHandling.NullOnNullOrWhitespace:
-                                if (value is string && string.IsNullOrWhiteSpace(value.ToString()))
+                                if (string.IsNullOrWhiteSpace(value as string))
                                 {
                                     return new SqlParameter(name, DBNull.Value);
                                 }
@@ -132,21 +130,19 @@ namespace syntax.DbFx
             switch (dbProvider)
             {
                 case DatabaseProvider.MSSQL:
-                    // Parameters are replaced one after another in list order. A name that is a
-                    // prefix of a later name, such as @Id and @IdList, is matched inside the
-                    // longer token, because the pattern has no word boundary.
+                    // Parameters are replaced one after another in list order. The \b boundary
+                    // stops a name such as @Id from matching inside a longer one such as @IdList.
                     for (int i = 0; i < sqlParameters.Count; i++)
                     {
                         // Every item must be a SqlParameter. Any other type throws
                         // InvalidCastException.
                         SqlParameter param = (SqlParameter)sqlParameters[i];
-                        // A value whose text is "null" in any letter case is also inlined as the
-                        // SQL keyword NULL.
-                        if (param.Value == null || param.Value == DBNull.Value || param.Value.ToString().ToUpper() == "NULL")
+                        // The parameter name is used as a regex pattern. Any regex metacharacters
+                        // in the name change what gets matched.
+                        var token = param.ParameterName + @"\b";
+                        if (param.Value == null || param.Value == DBNull.Value)
                         {
-                            // The parameter name is used as a regex pattern. Any regex
-                            // metacharacters in the name change what gets matched.
-                            sql = ReplaceToken(sql, param.ParameterName, "NULL", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                            sql = ReplaceToken(sql, token, "NULL", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                             continue;
                         }
                         switch (param.DbType)
@@ -159,31 +155,31 @@ namespace syntax.DbFx
                             case System.Data.DbType.AnsiStringFixedLength:
                             case System.Data.DbType.StringFixedLength:
                             case System.Data.DbType.Xml:
-                                sql = ReplaceToken(sql, param.ParameterName, "N'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                sql = ReplaceToken(sql, token, param.Value is byte[] bytes ? "0x" + Convert.ToHexString(bytes) : "N'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                             case System.Data.DbType.SByte:
                             case System.Data.DbType.Byte:
-                                sql = ReplaceToken(sql, param.ParameterName, "'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                sql = ReplaceToken(sql, token, "'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                             case System.Data.DbType.Boolean:
                                 // Convert.ToBoolean accepts only "True" or "False" text. A value
                                 // like 1 throws FormatException.
-                                sql = ReplaceToken(sql, param.ParameterName, Convert.ToBoolean(param.Value.ToString()) ? "1" : "0", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                sql = ReplaceToken(sql, token, Convert.ToBoolean(param.Value.ToString()) ? "1" : "0", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                             case System.Data.DbType.Currency:
-                                sql = ReplaceToken(sql, param.ParameterName, "'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                sql = ReplaceToken(sql, token, "'" + EscapeForSql(Convert.ToString(param.Value, CultureInfo.InvariantCulture)) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                             case System.Data.DbType.Date:
                             case System.Data.DbType.DateTime:
                             case System.Data.DbType.Time:
                             case System.Data.DbType.DateTime2:
                             case System.Data.DbType.DateTimeOffset:
-                                // Dates are inlined using ToString with the current culture, not
-                                // the fixed format used by GenerateDbDate.
-                                sql = ReplaceToken(sql, param.ParameterName, "'" + EscapeForSql(param.Value.ToString()) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                // A DateTime is inlined in the fixed format of GenerateDbDate, and
+                                // other values in the invariant culture.
+                                sql = ReplaceToken(sql, token, "'" + (param.Value is DateTime date ? GenerateDbDate(date, dbProvider, CultureInfo.InvariantCulture) : EscapeForSql(Convert.ToString(param.Value, CultureInfo.InvariantCulture))) + "'", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                             default:
-                                sql = ReplaceToken(sql, param.ParameterName, ToInlineValue(param.Value), RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                                sql = ReplaceToken(sql, token, ToInlineValue(param.Value), RegexOptions.IgnoreCase | RegexOptions.Singleline);
                                 break;
                         }
                     }
@@ -216,9 +212,10 @@ namespace syntax.DbFx
         /// <returns>The SQL query with dynamic parameters inserted.</returns>
         public static string InsertDapperDynamicParametersIntoSqlQuery(string sqlString, object param, DatabaseProvider dbProvider, bool includeComments = false)
         {
-            // Any other object is wrapped as a template, so its public properties become the
+            // Any other object's public properties are read into a dictionary, so they become the
             // parameter names.
-            var sqlParameters = param as DynamicParameters ?? new DynamicParameters(param);
+            var sqlParameters = param as DynamicParameters ?? new DynamicParameters(param is null or IEnumerable<KeyValuePair<string, object>> ? param
+                : param.GetType().GetProperties().Where(x => x.GetIndexParameters().Length == 0).ToDictionary(x => x.Name, x => x.GetValue(param)));
             Dictionary<string, DbType> dbTypes = new();
             if (sqlParameters != null)
             {
@@ -312,12 +309,12 @@ namespace syntax.DbFx
                         else if ((dbTypes.ContainsKey(p) && (dbTypes[p] == System.Data.DbType.String || dbTypes[p] == System.Data.DbType.AnsiString || dbTypes[p] == System.Data.DbType.AnsiStringFixedLength || dbTypes[p] == System.Data.DbType.StringFixedLength || dbTypes[p] == System.Data.DbType.Object || dbTypes[p] == System.Data.DbType.Guid || dbTypes[p] == System.Data.DbType.Binary || dbTypes[p] == System.Data.DbType.Xml))
                             || pValue.GetType() == typeof(string))
                         {
-                            sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + (pValue == null ? "NULL" : "N'" + EscapeForSql(pValue.ToString()) + "'"), RegexOptions.Singleline);
+                            sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + (pValue == null ? "NULL" : pValue is byte[] binary ? "0x" + Convert.ToHexString(binary) : "N'" + EscapeForSql(pValue.ToString()) + "'"), RegexOptions.Singleline);
                         }
                         else if ((dbTypes.ContainsKey(p) && (dbTypes[p] == System.Data.DbType.SByte || dbTypes[p] == System.Data.DbType.Byte || dbTypes[p] == System.Data.DbType.Currency))
                             || pValue is byte[])
                         {
-                            sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + "'" + EscapeForSql(pValue.ToString()) + "'", RegexOptions.Singleline);
+                            sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + (pValue is byte[] bytes ? "0x" + Convert.ToHexString(bytes) : "'" + EscapeForSql(Convert.ToString(pValue, CultureInfo.InvariantCulture)) + "'"), RegexOptions.Singleline);
                         }
                         else if ((dbTypes.ContainsKey(p) && dbTypes[p] == System.Data.DbType.Boolean)
                             || pValue is bool)
