@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Text;
+using System.Text.Json;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using MySql.Data.MySqlClient;
@@ -126,7 +127,9 @@ namespace syntax.DbFx
             {
                 SqlConnectionStringBuilder csb = null;
                 string userid = "", datasource = "", password = "", database = "";
-                bool? integratedSecurity = null, encryptConnection = false, trustServerCertificate = true;
+                // Encryption and certificate trust stay null unless the string sets them, so a
+                // rebuilt string leaves them to the driver's defaults.
+                bool? integratedSecurity = null, encryptConnection = null, trustServerCertificate = null;
                 int port = 0, connectTimeout = 0;
 
                 var csProps = ConnectionStringProperties.GetPropertiesFromConnectionString(connectionString);
@@ -218,10 +221,13 @@ namespace syntax.DbFx
                             csProps.TryGetValue("Trust Server Certificate", out var trustServerCertStr);
                             if (!string.IsNullOrWhiteSpace(sslMode))
                             {
-                                // Only "Require" counts as encrypted. Other SSL modes such as
-                                // "Prefer" map to false, and RebuildConnectionString then writes
-                                // them out as "Disable".
-                                encryptConnection = sslMode.Equals("Require", StringComparison.OrdinalIgnoreCase);
+                                // "Require", "VerifyCA" and "VerifyFull" count as encrypted, and
+                                // the Verify modes do not trust the server certificate unless
+                                // told to below. Other SSL modes such as "Prefer" map to false,
+                                // and RebuildConnectionString then writes them out as "Disable".
+                                var verify = sslMode.StartsWith("Verify", StringComparison.OrdinalIgnoreCase);
+                                encryptConnection = verify || sslMode.Equals("Require", StringComparison.OrdinalIgnoreCase);
+                                if (verify) trustServerCertificate = false;
                             }
 
                             if (!string.IsNullOrWhiteSpace(trustServerCertStr))
@@ -245,18 +251,25 @@ namespace syntax.DbFx
                             {
                                 // Empty segments are removed and the rest is joined again with
                                 // ":", so "db::5432" becomes "db:5432". An explicit Port key wins
-                                // over the port in the host. A non-numeric host suffix throws.
+                                // over the port in the host. A non-numeric host suffix gives no port.
                                 var parts = pgDataSource.Split(CharsColon, StringSplitOptions.RemoveEmptyEntries);
                                 datasource = string.Join(":", parts);
-                                port = port > 0 ? port : parts.Length>1? Convert.ToInt32(parts[1]):0;
+                                port = port > 0 ? port : parts.Length>1 && int.TryParse(parts[1], out var hostPort)? hostPort:0;
                             }
 
                             break;
                     }
                 }
                 //Try auto identificate the provider based on the csb DataSource and with a fallback: "System.Data.SqlClient".
-                else if (string.IsNullOrEmpty(providerName) && csb != null)
+                else if (string.IsNullOrEmpty(providerName))
                 {
+                    csb = new SqlConnectionStringBuilder(connectionString);
+                    userid = csb.UserID;
+                    datasource = csb.DataSource;
+                    password = csb.Password;
+                    database = csb.InitialCatalog;
+                    integratedSecurity = csb.IntegratedSecurity;
+                    connectTimeout = csb.ConnectTimeout;
                     if (csb.DataSource.ToUpper().Contains("MSSQL"))
                     {
                         providerName = "System.Data.SqlClient";
@@ -356,7 +369,9 @@ namespace syntax.DbFx
 
                     if (csp.EncryptConnection.HasValue)
                     {
-                        props.Add($"SSL Mode={(csp.EncryptConnection.Value ? "Require" : "Disable")}");
+                        // Npgsql only accepts Require with a trusted certificate, so an
+                        // encrypted connection that validates the certificate is VerifyFull.
+                        props.Add($"SSL Mode={(csp.EncryptConnection.Value ? csp.TrustServerCertificate == true ? "Require" : "VerifyFull" : "Disable")}");
                     }
                     if (csp.TrustServerCertificate.HasValue)
                     {
@@ -453,25 +468,25 @@ namespace syntax.DbFx
             // empty.
             var cp = ExtractPropertiesFromConnectionString(sqlConnectionName, null, sqlConnectionString);
 
-            // Values are placed into the JSON without escaping, so a quote or backslash in any of
-            // them, including the password or the raw connection string, makes the JSON invalid.
-            // The password is written in clear text.
+            // Values are escaped for JSON, so a quote or backslash in any of them, such as the
+            // server of a named instance, stays valid. The password is written in clear text.
+            static string Json(string value) => JsonEncodedText.Encode(value ?? "").Value;
             string configText = $@"{{
 				""source"": """",
 				""resourceOwnerID"": 0,
-				""dbProvider"": ""{cp.ProviderName}"",
-				""server"": ""{cp.Server}"",
-				""database"": ""{cp.Database}"",
+				""dbProvider"": ""{Json(cp.ProviderName)}"",
+				""server"": ""{Json(cp.Server)}"",
+				""database"": ""{Json(cp.Database)}"",
 				""port"": ""{cp.Port}"",
 				""integratedSecurity"": {Convert.ToBoolean(cp.IntegratedSecurity).ToString().ToLower()},
 				""dbSchema"": null,
 				""connectTimeout"": {(String.IsNullOrEmpty(cp.ConnectTimeout) ? 0 : Convert.ToInt32(cp.ConnectTimeout))},
-				""userID"": ""{cp.UserID}"",
-				""encryptConnection"": ""{cp.EncryptConnection.Value}"",
-				""trustServerCertificate"": ""{cp.TrustServerCertificate.Value}"",
-				""password"": ""{cp.Password}"",
+				""userID"": ""{Json(cp.UserID)}"",
+				""encryptConnection"": ""{cp.EncryptConnection}"",
+				""trustServerCertificate"": ""{cp.TrustServerCertificate}"",
+				""password"": ""{Json(cp.Password)}"",
 				""comment"": null,
-				""connectionString"": ""{sqlConnectionString}""
+				""connectionString"": ""{Json(sqlConnectionString)}""
 			}}";
             // Only line breaks are removed. Tabs and spaces inside the template stay in the
             // output.
@@ -493,15 +508,13 @@ namespace syntax.DbFx
             try
             {
                 var exType = exception.GetType();
-                // Exact type comparison is used, so exceptions derived from these types are
-                // treated as non-database errors.
+                // Npgsql's exceptions, such as PostgresException, derive from NpgsqlException. The
+                // other two types are sealed.
                 isMySql = exType == typeof(MySqlException);
-                isPostgres = exType == typeof(NpgsqlException);
+                isPostgres = exception is NpgsqlException;
                 isSqlException = exType == typeof(SqlException);
-                if (isSqlException)
+                if (isSqlException || isPostgres || isMySql)
                 {
-                    // This line is only reached when the exception is a SqlException, so dbType is
-                    // always "MSSQL" and the Postgres and MySql cases below are never selected.
                     dbType = isDB2 ? "DB2" : isPostgres ? "Postgres" : isMySql ? "MySql" : "MSSQL";
 
                     int errors;

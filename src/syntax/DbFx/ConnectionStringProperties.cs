@@ -33,12 +33,12 @@ namespace syntax.DbFx
         public string ConnectTimeout { get; set; }
 
         /// <summary>
-        /// Default values match the ones ExtractPropertiesFromConnectionString uses when the
-        /// connection string does not set them.
+        /// Null, as ExtractPropertiesFromConnectionString leaves them when the connection string
+        /// does not set them, so RebuildConnectionString leaves them to the driver.
         /// </summary>
-        public bool? EncryptConnection { get; set; } = false;
+        public bool? EncryptConnection { get; set; }
 
-        public bool? TrustServerCertificate { get; set; } = true;
+        public bool? TrustServerCertificate { get; set; }
 
         /// <summary>
         /// Instead of setting the entire Application Name connection string parameter with semicolon characters and all, we will only leave pipe-separated key=value pairs,
@@ -123,11 +123,12 @@ namespace syntax.DbFx
                 return null;
 
             var appName = GetPropertyValueFromConnectionString(connectionStringOrApplicationName, "Application Name");
-            // Each pair is split on every '=', so only the first two pieces are kept and a pair
-            // without '=' throws IndexOutOfRange. A repeated key throws from ToDictionary. For
-            // "Application Name=A=1|B=2" the result is {A:1, B:2}, compared case-insensitively.
+            // Each pair is split on every '=', so only the first two pieces are kept, and a piece
+            // without '=' is the plain client name under the key "Application Name". A repeated
+            // key throws from ToDictionary. For "Application Name=My Client|B=2" the result is
+            // {Application Name:My Client, B:2}, compared case-insensitively.
             return appName.Split(CharsPipe, StringSplitOptions.RemoveEmptyEntries).AsNullIfEmpty()?
-                .Select(x => x.Split(new char[] { '=' })).ToDictionary(x => x[0].Trim(), x => x[1].Trim()) is Dictionary<string, string> dict1
+                .Select(x => x.Contains('=') ? x.Split(new char[] { '=' }) : new[] { "Application Name", x }).ToDictionary(x => x[0].Trim(), x => x[1].Trim()) is Dictionary<string, string> dict1
                 ? new Dictionary<string, string>(dict1, System.StringComparer.OrdinalIgnoreCase)
                 : null;
         }
