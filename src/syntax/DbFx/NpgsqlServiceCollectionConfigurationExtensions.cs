@@ -48,7 +48,9 @@ public static class NpgsqlServiceCollectionConfigurationExtensions
 			return serviceCollection;
 		}
 
-		using (var services = serviceCollection.BuildServiceProvider().CreateScope())
+		// Nothing built from this provider outlives the call, so it is disposed with its scope.
+		using (var provider = serviceCollection.BuildServiceProvider())
+		using (var services = provider.CreateScope())
 		{
 			var registry = services.ServiceProvider.GetService<IDataSourceRegistry<DbDataSource>>();
 			if (registry == null)
