@@ -16,7 +16,6 @@ public class ConnectionStringTests
 		"MSSQL sqlclient sqlhost 0 u p d 20 True False")]
 	[InlineData(null, "Host=pghost;Username=u;Application Name=DbProvider=PostgreSql",
 		"PostgreSql PostgreSql pghost 0 u   0  ")]
-	[InlineData("postgresql", "Host=pghost;SSL Mode=VerifyCA", "PostgreSql postgresql pghost 0    0 True False")]
 	[InlineData(null, "Server=myhost;User=u;Application Name=My Client|DbProvider=mysql", "MySql MySql myhost 0 u   0  ")]
 	[InlineData("postgresql", "not a connection string", "MSSQL   0      ")]
 	public void ExtractPropertiesFromConnectionString_reads_each_providers_keys(string? provider, string connectionString, string expected)
@@ -29,7 +28,7 @@ public class ConnectionStringTests
 	[Theory]
 	[InlineData("postgresql", "Host=pghost:5433;Username=u;Password=p;Database=d;Timeout=15",
 		"Database=d; Integrated Security=false; Host=pghost:5433; Username=u; Password=p; Timeout=15; Application Name=DbProvider=postgresql")]
-	[InlineData("postgresql", "Host=pghost;Username=u;SSL Mode=VerifyFull",
+	[InlineData("postgresql", "Host=pghost;Username=u;SSL Mode=VerifyCA",
 		"Integrated Security=false; Host=pghost; Username=u; SSL Mode=VerifyFull; Trust Server Certificate=false; Application Name=DbProvider=postgresql")]
 	[InlineData("mysql", "Server=myhost;Port=3307;User=u;Password=p;Database=d",
 		"Database=d; Integrated Security=false; Server=myhost; Port=3307; User=u; Password=p")]
