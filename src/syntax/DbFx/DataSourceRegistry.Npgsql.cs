@@ -99,10 +99,7 @@ namespace syntax.DbFx
 
         public bool TryGet(string key, out DataSourceRegistryItem registryItem)
         {
-            var result = _registry.TryGetValue(key ?? DefaultDataSourceName, out var item);
-            registryItem = item;
-
-            return result;
+            return _registry.TryGetValue(key ?? DefaultDataSourceName, out registryItem);
         }
 
         /// <summary>
@@ -163,10 +160,7 @@ namespace syntax.DbFx
 
         public bool TryRemove(string key, out DataSourceRegistryItem registryItem)
         {
-            var result = GetRegistryOrThrowIfNotConcurrentType().TryRemove(key, out var item);
-            registryItem = item;
-
-            return result;
+            return GetRegistryOrThrowIfNotConcurrentType().TryRemove(key, out registryItem);
         }
 
         /// <summary>

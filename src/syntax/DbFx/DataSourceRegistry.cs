@@ -79,9 +79,7 @@ public sealed class DataSourceRegistry<T> : IEnumerable<KeyValuePair<string, Dat
 
 	public bool TryGet(string key, out DataSourceRegistryItem<T> registryItem)
 	{
-		var outcome = _registry.TryGetValue(key ?? DefaultDataSourceKey, out var _registryItem);
-		registryItem = _registryItem;
-		return outcome;
+		return _registry.TryGetValue(key ?? DefaultDataSourceKey, out registryItem);
 	}
 
 	/// <summary>
@@ -90,24 +88,24 @@ public sealed class DataSourceRegistry<T> : IEnumerable<KeyValuePair<string, Dat
 	/// </summary>
 	public DbConnection GetConnection(string key = null)
 	{
-		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryTtem);
-		if (registryTtem == null)
+		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryItem);
+		if (registryItem == null)
 		{
 			return null;
 		}
-		return registryTtem.DataSource.OpenConnection();
+		return registryItem.DataSource.OpenConnection();
 	}
 
 	public async Task<DbConnection> GetConnectionAsync(string key = null)
 	{
-		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryTtem);
-		return registryTtem == null ? null : await registryTtem.DataSource.OpenConnectionAsync();
+		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryItem);
+		return registryItem == null ? null : await registryItem.DataSource.OpenConnectionAsync();
 	}
 
 	public async Task<DbConnection> OpenConnectionAsync(string key = null)
 	{
-		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryTtem);
-		return registryTtem == null ? null : await registryTtem.DataSource.OpenConnectionAsync();
+		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryItem);
+		return registryItem == null ? null : await registryItem.DataSource.OpenConnectionAsync();
 	}
 
 	public bool TryGetConnection(string key, out DbConnection connection)
@@ -143,9 +141,7 @@ public sealed class DataSourceRegistry<T> : IEnumerable<KeyValuePair<string, Dat
 
 	public bool TryRemove(string key, out DataSourceRegistryItem<T> registryItem)
 	{
-		var outcome = GetRegistryOrThrowIfNotConcurrentType().TryRemove(key, out var _registryItem);
-		registryItem = _registryItem;
-		return outcome;
+		return GetRegistryOrThrowIfNotConcurrentType().TryRemove(key, out registryItem);
 	}
 
 	public bool TryUpdate(string key, DataSourceRegistryItem<T> newRegistryItem, DataSourceRegistryItem<T> comparisonRegistryItem)
@@ -185,8 +181,8 @@ public sealed class DataSourceRegistry<T> : IEnumerable<KeyValuePair<string, Dat
 
 	public T GetDataSource(string key = null)
 	{
-		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryTtem);
-		return registryTtem == null ? null : registryTtem.DataSource;
+		_registry.TryGetValue(key ?? DefaultDataSourceKey, out var registryItem);
+		return registryItem == null ? null : registryItem.DataSource;
 	}
 
 	public bool TryGetDataSource(string key, out T dataSource)
