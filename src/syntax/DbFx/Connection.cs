@@ -42,21 +42,21 @@ namespace syntax.DbFx
                 case "pgsql":
                 case "postgres":
                 case "postgresql":
-                    var conn = new NpgsqlConnection(sqlConnectionString);
-                    if (openConnection) conn.Open();
-                    return conn;
+                    var npgsqlConnection = new NpgsqlConnection(sqlConnectionString);
+                    if (openConnection) npgsqlConnection.Open();
+                    return npgsqlConnection;
 
                 case "mysql":
-                    var conn2 = new MySqlConnection(sqlConnectionString);
-                    if (openConnection) conn2.Open();
-                    return conn2;
+                    var mySqlConnection = new MySqlConnection(sqlConnectionString);
+                    if (openConnection) mySqlConnection.Open();
+                    return mySqlConnection;
 
                 case "system.data.sqlclient":
                 case "sqlclient":
                 default:
-                    var conn3 = new SqlConnection(sqlConnectionString);
-                    if (openConnection) conn3.Open();
-                    return conn3;
+                    var sqlConnection = new SqlConnection(sqlConnectionString);
+                    if (openConnection) sqlConnection.Open();
+                    return sqlConnection;
             }
         }
 
@@ -69,21 +69,21 @@ namespace syntax.DbFx
                 case "pgsql":
                 case "postgres":
                 case "postgresql":
-                    var conn = new NpgsqlConnection(sqlConnectionString);
-                    await conn.OpenAsync();
-                    return conn;
+                    var npgsqlConnection = new NpgsqlConnection(sqlConnectionString);
+                    await npgsqlConnection.OpenAsync();
+                    return npgsqlConnection;
 
                 case "mysql":
-                    var conn2 = new MySqlConnection(sqlConnectionString);
-                    await conn2.OpenAsync();
-                    return conn2;
+                    var mySqlConnection = new MySqlConnection(sqlConnectionString);
+                    await mySqlConnection.OpenAsync();
+                    return mySqlConnection;
 
                 case "system.data.sqlclient":
                 case "sqlclient":
                 default:
-                    var conn3 = new SqlConnection(sqlConnectionString);
-                    await conn3.OpenAsync();
-                    return conn3;
+                    var sqlConnection = new SqlConnection(sqlConnectionString);
+                    await sqlConnection.OpenAsync();
+                    return sqlConnection;
             }
         }
 
@@ -146,9 +146,9 @@ namespace syntax.DbFx
                     appNameCustomProperties = new Dictionary<string, string> { { "DbProvider", dbProviderName } };
                 }
 
-                if (appNameCustomProperties is Dictionary<string, string> anDict && anDict.ContainsKey("DbProvider"))
+                if (appNameCustomProperties != null && appNameCustomProperties.ContainsKey("DbProvider"))
                 {
-                    var dbProvider = anDict["DbProvider"].ToLower();
+                    var dbProvider = appNameCustomProperties["DbProvider"].ToLower();
                     switch (dbProvider)
                     {
                         case "mysql":
@@ -517,7 +517,6 @@ namespace syntax.DbFx
                 {
                     dbType = isDB2 ? "DB2" : isPostgres ? "Postgres" : isMySql ? "MySql" : "MSSQL";
 
-                    int errors;
                     switch (dbType)
                     {
                         case "Postgres":
@@ -550,24 +549,18 @@ namespace syntax.DbFx
                         case "MSSQL":
                         default:
                             var sqlErr = (SqlException)exception;
-                            errors = sqlErr.Errors.Count;
                             // Errors are numbered from 0 here, while the single-error templates
                             // use #1.
-                            for (var i = 0; i < errors; i++)
+                            for (var i = 0; i < sqlErr.Errors.Count; i++)
                             {
-                                var err = (SqlError)sqlErr.Errors[i];
-                                string message = err.Message;
-                                string exCode = err.Number.ToString();
-                                string source = err.Source;
-                                string line = err.LineNumber.ToString();
-                                string sqlState = err.State.ToString();
+                                var err = sqlErr.Errors[i];
                                 sbuilder.AppendLine(Regex.Replace($@"
 										{dbType} error index #{i}:
-										Message: {message}
-										ErrorCode: {exCode}
-										Source: {source}
-										Line: {line}
-										SqlState: {sqlState}
+										Message: {err.Message}
+										ErrorCode: {err.Number}
+										Source: {err.Source}
+										Line: {err.LineNumber}
+										SqlState: {err.State}
 									)"
                                     , @"[ \t]{2,}", ""));
                             }

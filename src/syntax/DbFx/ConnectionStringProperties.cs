@@ -14,7 +14,7 @@ namespace syntax.DbFx
         public DatabaseProvider DatabaseProvider { get; set; }
 
         /// <summary>
-        /// If you dont' specify a Database Provider (IBMDADB2 or System.Data.SqlClient/SqlClient), the driver will try to guess it based on parameter DataSource. If DataSource contains "IBMDADB2", will use IBM provider. Otherwise, it will try to use System.Data.SqlClient
+        /// If you don't specify a Database Provider (IBMDADB2 or System.Data.SqlClient/SqlClient), the driver will try to guess it based on parameter DataSource. If DataSource contains "IBMDADB2", will use IBM provider. Otherwise, it will try to use System.Data.SqlClient
         /// </summary>
         public string ProviderName { get; set; }
 
@@ -109,7 +109,7 @@ namespace syntax.DbFx
 
             // The value is wrapped in quotes here, and the other branch returns the raw, unquoted
             // value. When there are no properties this returns "" rather than null.
-            return appNameAsString is string str && !string.IsNullOrWhiteSpace(str) ? $"Application Name=\"{appNameAsString}\"" : string.Empty;
+            return !string.IsNullOrWhiteSpace(appNameAsString) ? $"Application Name=\"{appNameAsString}\"" : string.Empty;
         }
 
         /// <summary>
@@ -128,8 +128,8 @@ namespace syntax.DbFx
             // key throws from ToDictionary. For "Application Name=My Client|B=2" the result is
             // {Application Name:My Client, B:2}, compared case-insensitively.
             return appName.Split(CharsPipe, StringSplitOptions.RemoveEmptyEntries).AsNullIfEmpty()?
-                .Select(x => x.Contains('=') ? x.Split(new char[] { '=' }) : new[] { "Application Name", x }).ToDictionary(x => x[0].Trim(), x => x[1].Trim()) is Dictionary<string, string> dict1
-                ? new Dictionary<string, string>(dict1, System.StringComparer.OrdinalIgnoreCase)
+                .Select(x => x.Contains('=') ? x.Split(new char[] { '=' }) : new[] { "Application Name", x }).ToDictionary(x => x[0].Trim(), x => x[1].Trim()) is Dictionary<string, string> pairs
+                ? new Dictionary<string, string>(pairs, System.StringComparer.OrdinalIgnoreCase)
                 : null;
         }
 

@@ -231,15 +231,14 @@ namespace syntax.DbFx
                         {
                             // The leading '@' is trimmed so that keys match the names in
                             // ParameterNames.
-                            var x = ((string?)sp.Value?.GetType().GetProperty("Name")?.GetValue(sp.Value))?.TrimStart('@');
-                            var t = sp.Value?.GetType().GetProperty("DbType")?.GetValue(sp.Value);
+                            var name = ((string?)sp.Value?.GetType().GetProperty("Name")?.GetValue(sp.Value))?.TrimStart('@');
+                            var dbType = sp.Value?.GetType().GetProperty("DbType")?.GetValue(sp.Value);
                             // When the same name appears more than once, the first DbType wins. A
                             // null name throws in ContainsKey, and the catch below skips that
                             // entry.
-                            if (t != null && !dbTypes.ContainsKey(x))
+                            if (dbType != null && !dbTypes.ContainsKey(name))
                             {
-                                DbType s = (DbType)t;
-                                dbTypes.Add(x, s);
+                                dbTypes.Add(name, (DbType)dbType);
                             }
                         }
                         catch
@@ -292,11 +291,11 @@ namespace syntax.DbFx
                             else
                             {
                                 // SQL IN (....)
-                                List<string> nums = ((IEnumerable)pValue).Cast<string>().Select(s => s == null ? "NULL" : "N'" + EscapeForSql(s) + "'").ToList();
+                                List<string> values = ((IEnumerable)pValue).Cast<string>().Select(s => s == null ? "NULL" : "N'" + EscapeForSql(s) + "'").ToList();
                                 // Any other list is cast item by item to string. A list of
                                 // non-strings, such as List<Guid>, throws here, and the catch
                                 // below leaves the token unreplaced.
-                                sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + (nums.Any() ? "(" + String.Join(", ", nums) + ")" : "NULL"), RegexOptions.Singleline);
+                                sqlString = ReplaceToken(sqlString, @"\@" + p + @"\b", pComment + (values.Any() ? "(" + String.Join(", ", values) + ")" : "NULL"), RegexOptions.Singleline);
                             }
                         }
                         else if ((dbTypes.ContainsKey(p) && (dbTypes[p] == System.Data.DbType.Date || dbTypes[p] == System.Data.DbType.Time || dbTypes[p] == System.Data.DbType.DateTime || dbTypes[p] == System.Data.DbType.DateTime2 || dbTypes[p] == System.Data.DbType.DateTimeOffset))

@@ -53,14 +53,12 @@ public static class DbFxExtensions
 	/// </summary>
 	public static string AsNullIfEmptyString(this string item, bool treatWhitespaceAsEmpty = false)
 	{
-		var filtered =
-			treatWhitespaceAsEmpty && string.IsNullOrWhiteSpace(item) ? null :
-						!string.IsNullOrEmpty(item) ? item : null;
-		return filtered;
+		return treatWhitespaceAsEmpty && string.IsNullOrWhiteSpace(item) ? null :
+			!string.IsNullOrEmpty(item) ? item : null;
 	}
 
 	/// <summary>
-	/// Retuns new string in which all occurrences of a specified string in the current instance are
+	/// Returns a new string in which all occurrences of a specified string in the current instance are
 	/// replaced with another specified string according the type of search to use for the specified string.
 	/// </summary>
 	/// <param name="str">The string performing the replace method.</param>
@@ -96,10 +94,10 @@ public static class DbFxExtensions
 		// replacing "aa" in "aaa" gives one replacement plus a trailing "a".
 		while ((foundAt = str.IndexOf(oldValue, startSearchFromIndex, comparisonType)) != -1)
 		{
-			int charsUntilReplacment = foundAt - startSearchFromIndex;
-			if (charsUntilReplacment != 0)
+			int charsUntilReplacement = foundAt - startSearchFromIndex;
+			if (charsUntilReplacement != 0)
 			{
-				sb.Append(str, startSearchFromIndex, charsUntilReplacment);
+				sb.Append(str, startSearchFromIndex, charsUntilReplacement);
 			}
 
 			if (!isNewValueNullOrEmpty) //sb.Append(string.Empty) would have no effect, so only do it when newValue is not null or empty
