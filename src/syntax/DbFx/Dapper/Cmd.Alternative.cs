@@ -36,11 +36,11 @@ namespace syntax.DbFx.Dapper
                 using (var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString))
                 using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                 {
-                    var _ = await SqlMapper.ExecuteAsync(conn, sqlString, param, transaction, commandTimeout, commandType);
+                    var result = await SqlMapper.ExecuteAsync(conn, sqlString, param, transaction, commandTimeout, commandType);
                     // Commit runs only when the command succeeded. An exception skips it and the
                     // using block rolls the work back.
                     transaction?.Commit();
-                    return _;
+                    return result;
                 }
             }
             catch (Exception ex)
@@ -71,9 +71,9 @@ namespace syntax.DbFx.Dapper
                 using (var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString))
                 using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                 {
-                    var _ = await SqlMapper.QueryFirstOrDefaultAsync<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
+                    var result = await SqlMapper.QueryFirstOrDefaultAsync<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
                     transaction?.Commit();
-                    return _;
+                    return result;
                 }
             }
             catch (Exception ex)
@@ -101,9 +101,9 @@ namespace syntax.DbFx.Dapper
                 using (var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString))
                 using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                 {
-                    var _ = await SqlMapper.QuerySingleOrDefaultAsync<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
+                    var result = await SqlMapper.QuerySingleOrDefaultAsync<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
                     transaction?.Commit();
-                    return _;
+                    return result;
                 }
             }
             catch (Exception ex)
@@ -269,10 +269,10 @@ namespace syntax.DbFx.Dapper
                 using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                 {
                     var items = await SqlMapper.QueryAsync<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
-                    var r = items?.ToList();
+                    var rows = items?.ToList();
                     transaction?.Commit();
 
-                    return r != null && r.Any() ? r :
+                    return rows != null && rows.Any() ? rows :
                            (returnNullOnEmpty ? null : new List<T>());
                 }
             }
@@ -311,9 +311,9 @@ namespace syntax.DbFx.Dapper
                     conn.Open();
                     using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                     {
-                        var _ = SqlMapper.Execute(conn, sqlString, param, transaction, commandTimeout, commandType);
+                        var result = SqlMapper.Execute(conn, sqlString, param, transaction, commandTimeout, commandType);
                         transaction?.Commit();
-                        return _;
+                        return result;
                     }
                 }
             }
@@ -341,9 +341,9 @@ namespace syntax.DbFx.Dapper
                     conn.Open();
                     using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                     {
-                        var _ = SqlMapper.QueryFirstOrDefault<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
+                        var result = SqlMapper.QueryFirstOrDefault<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
                         transaction?.Commit();
-                        return _;
+                        return result;
                     }
                 }
             }
@@ -371,9 +371,9 @@ namespace syntax.DbFx.Dapper
                     conn.Open();
                     using (var transaction = useTransaction ? conn.BeginTransaction() : null)
                     {
-                        var _ = SqlMapper.QuerySingleOrDefault<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
+                        var result = SqlMapper.QuerySingleOrDefault<T>(conn, sqlString, param, transaction, commandTimeout, commandType);
                         transaction?.Commit();
-                        return _;
+                        return result;
                     }
                 }
             }

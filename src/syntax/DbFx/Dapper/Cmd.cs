@@ -45,12 +45,12 @@ public static class Cmd
             // without one. The using declarations dispose the transaction before the connection,
             // so a failure before Commit leaves an uncommitted transaction that ADO.NET rolls back
             // on dispose.
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = await conn.ExecuteAsync(sqlString, param, transaction, commandTimeout, commandType);
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = await conn.ExecuteAsync(sqlString, param, transaction, commandTimeout, commandType);
             // Commit comes only after Dapper has returned, so any error in the command skips it
             // and lands in the catch with nothing committed.
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -69,10 +69,10 @@ public static class Cmd
         try
         {
             using var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString);
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = await conn.QueryFirstOrDefaultAsync<T>(sqlString, param, transaction, commandTimeout, commandType);
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = await conn.QueryFirstOrDefaultAsync<T>(sqlString, param, transaction, commandTimeout, commandType);
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -92,11 +92,11 @@ public static class Cmd
         try
         {
             using var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString);
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = await conn.QuerySingleOrDefaultAsync<T>(sqlString, param, transaction, commandTimeout,
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = await conn.QuerySingleOrDefaultAsync<T>(sqlString, param, transaction, commandTimeout,
                 commandType);
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -116,28 +116,28 @@ public static class Cmd
         try
         {
             using var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString);
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             var dictCollection = new List<Dictionary<TKey, TValue>?>();
             // The non-generic QueryAsync yields Dapper's dynamic rows, buffered by default, so
             // they are all read before the commit on the next line.
-            var key = await conn.QueryAsync(sqlString, param, transaction, commandTimeout, commandType);
+            var results = await conn.QueryAsync(sqlString, param, transaction, commandTimeout, commandType);
             transaction?.Commit();
-            if (key != null)
+            if (results != null)
             {
-                using var s = key.GetEnumerator();
-                while (s.MoveNext())
+                using var rows = results.GetEnumerator();
+                while (rows.MoveNext())
                 {
                     // Each dynamic row is cast to IDictionary<string, object> and copied. Each
                     // column name and value is then converted with Convert.ChangeType. A null
                     // value, or text that does not parse as TValue (for instance "abc" as int),
                     // throws, and the whole call falls into the catch.
-                    var t =
-                        new Dictionary<string, object>((IDictionary<string, object>)s.Current)
+                    var row =
+                        new Dictionary<string, object>((IDictionary<string, object>)rows.Current)
                         .ToDictionary(
                             d => (TKey)Convert.ChangeType(d.Key, typeof(TKey)),
                             d => (TValue)Convert.ChangeType(d.Value, typeof(TValue))
                         );
-                    dictCollection.Add(t);
+                    dictCollection.Add(row);
                 }
             }
 
@@ -197,7 +197,7 @@ public static class Cmd
         try
         {
             using var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString);
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             var results = await conn.QueryAsync(sqlString, param, transaction, commandTimeout, commandType);
 
             // d.key and d.val are bound at runtime on Dapper's dynamic rows, so a wrong alias only
@@ -238,7 +238,7 @@ public static class Cmd
         try
         {
             using var conn = await Connection.OpenDbConnectionAsync(connectionProviderName, sqlConnectionString);
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             var recData = (await conn.QueryAsync<T>(sqlString, param, transaction, commandTimeout, commandType))?.ToList();
             transaction?.Commit();
             // A query with zero rows yields an empty list from ToList, which becomes null when
@@ -265,10 +265,10 @@ public static class Cmd
             // explicit Open on the next line is what makes the connection usable.
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = conn.Execute(sqlString, param, transaction, commandTimeout, commandType);
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = conn.Execute(sqlString, param, transaction, commandTimeout, commandType);
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -288,10 +288,10 @@ public static class Cmd
         {
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = conn.QueryFirstOrDefault<T>(sqlString, param, transaction, commandTimeout, commandType);
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = conn.QueryFirstOrDefault<T>(sqlString, param, transaction, commandTimeout, commandType);
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -311,10 +311,10 @@ public static class Cmd
         {
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
-            var s = conn.QuerySingleOrDefault<T>(sqlString, param, transaction, commandTimeout, commandType);
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
+            var result = conn.QuerySingleOrDefault<T>(sqlString, param, transaction, commandTimeout, commandType);
             transaction?.Commit();
-            return s;
+            return result;
         }
         catch (Exception ex)
         {
@@ -336,7 +336,7 @@ public static class Cmd
         {
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             var dictCollection = new List<Dictionary<TKey, TValue>?>();
             // The buffered argument is true, so every row is read into memory before the commit,
             // and the enumeration below no longer needs the open reader.
@@ -344,17 +344,16 @@ public static class Cmd
             transaction?.Commit();
             if (results != null)
             {
-                using var s = results.GetEnumerator();
-                while (s.MoveNext())
+                using var rows = results.GetEnumerator();
+                while (rows.MoveNext())
                 {
-                    // Each row is copied first and then converted key by key. The lambda parameter
-                    // d shadows nothing outside the lambda and refers only to each key/value pair.
-                    var d = new Dictionary<string, object>((IDictionary<string, object>)s.Current);
-                    var t = d.ToDictionary(
+                    // Each row is copied first and then converted key by key.
+                    var columns = new Dictionary<string, object>((IDictionary<string, object>)rows.Current);
+                    var row = columns.ToDictionary(
                         d => (TKey)Convert.ChangeType(d.Key, typeof(TKey)),
                         d => (TValue)Convert.ChangeType(d.Value, typeof(TValue))
                     );
-                    dictCollection.Add(t);
+                    dictCollection.Add(row);
                 }
             }
 
@@ -414,7 +413,7 @@ public static class Cmd
         {
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             // Buffered reading means the dictionary below is built from rows already in memory,
             // before the commit that follows it.
             var results = conn.Query(sqlString, param, transaction, true, commandTimeout, commandType);
@@ -451,7 +450,7 @@ public static class Cmd
         {
             using var conn = Connection.CreateDbConnection(connectionProviderName, sqlConnectionString, false);
             conn.Open();
-            using var transaction = useTransaction == true ? conn.BeginTransaction() : null;
+            using var transaction = useTransaction ? conn.BeginTransaction() : null;
             // Unlike the async version there is no null-conditional before ToList, so the result
             // is taken straight from Query.
             var recData = conn.Query<T>(sqlString, param, transaction, true, commandTimeout, commandType).ToList();

@@ -153,15 +153,15 @@ namespace syntax.DbFx.Dapper
                 // conversion starts.
                 queryResult.ToList().ForEach(row =>
                 {
-                    var kvp = (row as IDictionary<string, object>).ToDictionary(kv => (TKey)Convert.ChangeType(kv.Key,typeof(TKey)),
+                    var rowDictionary = (row as IDictionary<string, object>).ToDictionary(kv => (TKey)Convert.ChangeType(kv.Key,typeof(TKey)),
                                                                                kv => (TValue)Convert.ChangeType(kv.Value, typeof(TValue)));
-                    resultList.Add(kvp);
+                    resultList.Add(rowDictionary);
 
                 });
 
                 // Zero rows give an empty list, unless returnNullOnEmpty is set, in which case
                 // they give null. A non-empty list is always returned as is.
-                return (resultList.Any() ? resultList : returnNullOnEmpty ? (List<Dictionary<TKey, TValue>>)null : resultList); 
+                return (resultList.Any() ? resultList : returnNullOnEmpty ? null : resultList); 
 
             }
             catch (Exception e)

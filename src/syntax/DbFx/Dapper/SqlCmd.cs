@@ -154,8 +154,7 @@ public static class SqlCmd
 			// dictionary.
 			var firstOrDefault = resultList?.FirstOrDefault();
 			// With no row, or a first row without columns, returnNullOnEmpty picks null or empty.
-			var result = firstOrDefault is not null && firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
-			return result;
+			return firstOrDefault is not null && firstOrDefault.Any() ? firstOrDefault : (returnNullOnEmpty ? null : new Dictionary<TKey, TValue>());
 		}
 		catch (Exception ex)
 		{
@@ -274,8 +273,7 @@ public static class SqlCmd
 	public static async Task<List<T>> QueryAsListAsync<T>(IDataSourceRegistry<DbDataSource> dataSourceRegistry, string dataSourceName, string sqlString, object param, bool returnNullOnEmpty, bool rethrowException = true, int? commandTimeout = null, CommandType? commandType = null)
 	{
 		using DbConnection conn = await dataSourceRegistry.OpenConnectionAsync(string.IsNullOrEmpty(dataSourceName) ? null : dataSourceName);
-		List<T> resultList = await SqlCmd.QueryAsListAsync<T>(conn, sqlString, param, returnNullOnEmpty, rethrowException: rethrowException, commandTimeout: commandTimeout, commandType: commandType);
-		return resultList;
+		return await SqlCmd.QueryAsListAsync<T>(conn, sqlString, param, returnNullOnEmpty, rethrowException: rethrowException, commandTimeout: commandTimeout, commandType: commandType);
 	}
 
 
@@ -305,7 +303,6 @@ public static class SqlCmd
 	public static async Task<IEnumerable<T>> QueryAsIEnumerableAsync<T>(IDataSourceRegistry<DbDataSource> dataSourceRegistry, string dataSourceName, string sqlString, object param, bool returnNullOnEmpty, bool rethrowException = true, int? commandTimeout = null, CommandType? commandType = null)
 	{
 		using DbConnection conn = await dataSourceRegistry.OpenConnectionAsync(string.IsNullOrEmpty(dataSourceName) ? null : dataSourceName);
-		IEnumerable<T> resultList = await SqlCmd.QueryAsIEnumerableAsync<T>(conn, sqlString, param, returnNullOnEmpty, rethrowException: rethrowException, commandTimeout: commandTimeout, commandType: commandType);
-		return resultList;
+		return await SqlCmd.QueryAsIEnumerableAsync<T>(conn, sqlString, param, returnNullOnEmpty, rethrowException: rethrowException, commandTimeout: commandTimeout, commandType: commandType);
 	}
 }
